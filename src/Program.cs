@@ -23,11 +23,14 @@ public partial class Form1 : Form
         public long Size { get; set; }
     }
 
-    private const string LauncherManifestUrl =
-        "https://download.realmhost.example/launcher-manifest.json";
-    private const string Api = "https://api.realmhost.example";
-    private const string ManifestUrl = "https://download.realmhost.example/manifest.json";
-    private const string HdUrl = "https://download.realmhost.example/optional/hd/1.0.0/Selbevo-HD-Package-v1.0.0.zip";
+    // The API and download hosts can be pointed elsewhere, for example at a test server, with
+    // DORVENOR_API and DORVENOR_DOWNLOAD.
+    private static readonly string Api = Environment.GetEnvironmentVariable("DORVENOR_API") ?? "https://api.realmhost.example";
+    private static readonly string DownloadHost = Environment.GetEnvironmentVariable("DORVENOR_DOWNLOAD") ?? "https://download.realmhost.example";
+    private static readonly string LauncherManifestUrl =
+        DownloadHost + "/launcher-manifest.json";
+    private static readonly string ManifestUrl = DownloadHost + "/manifest.json";
+    private static readonly string HdUrl = DownloadHost + "/optional/hd/1.0.0/Selbevo-HD-Package-v1.0.0.zip";
     private const long HdSize = 10041407857;
     private const string HdSha = "C38A40A2E461BA8F34F31306C6295E616B26EDCECB8F59EF1070FC51872A8338";
     private const string HdVersion = "1.0.0";
@@ -198,8 +201,8 @@ public partial class Form1 : Form
             using HttpClient client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
             using HttpResponseMessage response = await client.GetAsync(manifest.Url, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
-            await using (Stream input = await response.Content.ReadAsStreamAsync())
-            await using (FileStream output = new FileStream(downloadedExe, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
+            using (Stream input = await response.Content.ReadAsStreamAsync())
+            using (FileStream output = new FileStream(downloadedExe, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
                 await input.CopyToAsync(output);
 
             // The size is checked before the hash so that a truncated download fails fast, without
@@ -377,8 +380,8 @@ public partial class Form1 : Form
                     {
                         using HttpResponseMessage response=await downloadHttp.GetAsync(item.File.Url,HttpCompletionOption.ResponseHeadersRead);
                         response.EnsureSuccessStatusCode();
-                        await using(Stream input=await response.Content.ReadAsStreamAsync())
-                        await using(FileStream output=new FileStream(temp,FileMode.Create,FileAccess.Write,FileShare.None,81920,true))
+                        using(Stream input=await response.Content.ReadAsStreamAsync())
+                        using(FileStream output=new FileStream(temp,FileMode.Create,FileAccess.Write,FileShare.None,81920,true))
                             await input.CopyToAsync(output);
                         string sha=await Sha256FileAsync(temp);
                         if(!string.Equals(sha,item.File.Sha256,StringComparison.OrdinalIgnoreCase))
@@ -531,7 +534,7 @@ public partial class Form1 : Form
     /// </summary>
     private static async Task<string> Sha256FileAsync(string path)
     {
-        await using FileStream stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,81920,true);
+        using FileStream stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,81920,true);
         using SHA256 sha=SHA256.Create();
         byte[] hash=await sha.ComputeHashAsync(stream);
         return Convert.ToHexString(hash);
@@ -737,6 +740,24 @@ public partial class Form1 : Form
         }
     }
 
+    /// <summary>
+    /// This streams the HD package into the cache with no timeout, the way InstallForm.Download
+    /// fetches the base package, and shows the progress on the HD button.
+    /// </summary>
+    private async Task DownloadHdAsync(string zip)
+    {
+        using HttpClient client=new HttpClient { Timeout=Timeout.InfiniteTimeSpan };
+        using HttpResponseMessage r=await client.GetAsync(HdUrl,HttpCompletionOption.ResponseHeadersRead); r.EnsureSuccessStatusCode();
+        long total=r.Content.Headers.ContentLength ?? HdSize;
+        using Stream input=await r.Content.ReadAsStreamAsync(); using FileStream output=new FileStream(zip,FileMode.Create,FileAccess.Write,FileShare.None,1048576,true);
+        byte[] buf=new byte[1048576]; long got=0; int n;
+        while((n=await input.ReadAsync(buf))>0)
+        {
+            await output.WriteAsync(buf.AsMemory(0,n)); got+=n;
+            hdButton.Text=$"DOWNLOADING {Math.Min(100,got*100/total)}%";
+        }
+    }
+
     private async Task DisableHdAsync(string root)
     {
         if(MessageBox.Show("Disable HD Graphics and restore the original client files?","Selbevo HD",MessageBoxButtons.YesNo)
@@ -824,7 +845,7 @@ public partial class Form1 : Form
     }
     private sealed class InstallForm:Form
     {
-        private const string PackageUrl="https://download.realmhost.example/Selbevo_Server_Files.zip";
+        private static readonly string PackageUrl=DownloadHost+"/Selbevo_Server_Files.zip";
         private const long PackageSize=17674749792L;
         private const string PackageSha="FED612104085999E8875F077A5ED1E055AAC7FAAAB413A33FED6A23BC2339732";
         private readonly Form1 owner;
@@ -932,7 +953,7 @@ public partial class Form1 : Form
             // If the server sends no Content-Length, the known package size is used so the
             // progress bar still moves.
             long total=r.Content.Headers.ContentLength ?? PackageSize;
-            await using Stream input=await r.Content.ReadAsStreamAsync(); await using FileStream output=new FileStream(zip,FileMode.Create,FileAccess.Write,FileShare.None,1048576,true);
+            using Stream input=await r.Content.ReadAsStreamAsync(); using FileStream output=new FileStream(zip,FileMode.Create,FileAccess.Write,FileShare.None,1048576,true);
             byte[] buf=new byte[1048576]; long got=0; var sw=Stopwatch.StartNew(); int n;
             while((n=await input.ReadAsync(buf))>0)
             {
@@ -1133,5 +1154,16 @@ public partial class Form1 : Form
         /// GDI+ needs the stream for the whole life of an Image loaded from it.
         /// </summary>
         private static Image Load(string f){var a=Assembly.GetExecutingAssembly();string n=a.GetManifestResourceNames().First(x=>x.EndsWith(f,StringComparison.OrdinalIgnoreCase));using(Stream s=a.GetManifestResourceStream(n)!) using(Image i=Image.FromStream(s)) return new Bitmap(i);}
+    }
+}
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new Form1());
     }
 }
