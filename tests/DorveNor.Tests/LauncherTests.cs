@@ -64,6 +64,25 @@ public class LauncherTests : IDisposable
         Write(Path.Combine(settings, "install.json"), "{\"InstallPath\":" + System.Text.Json.JsonSerializer.Serialize(install) + "}");
     }
 
+    /// <summary>HD on, laid out as EnableHdAsync leaves it: common.MPQ backed up, two files added.</summary>
+    private void HdOn()
+    {
+        Write(Path.Combine(install, ".selbevo", "hd-backup", "Data", "common.MPQ"), "common");
+        Write(Path.Combine(install, "Data", "common.MPQ"), "hd common");
+        Write(Path.Combine(install, "Data", "patch-hd.MPQ"), "hd textures");
+        Write(Path.Combine(install, "Selbevo-HD.exe"), "hd client");
+        Write(Path.Combine(install, ".selbevo", "hd-state.json"),
+            "{\"Version\":\"1.0.0\",\"CreatedFiles\":[\"Selbevo-HD.exe\",\"Data/patch-hd.MPQ\"],\"BackedUpFiles\":[\"Data/common.MPQ\"]}");
+    }
+
+    private void AssertHdOff(Launcher launcher)
+    {
+        Assert.Equal("common", File.ReadAllText(Path.Combine(install, "Data", "common.MPQ")));
+        Assert.False(File.Exists(Path.Combine(install, "Data", "patch-hd.MPQ")) || File.Exists(Path.Combine(install, "Selbevo-HD.exe")));
+        Assert.False(File.Exists(Path.Combine(install, ".selbevo", "hd-state.json")));
+        Assert.Equal("HD GRAPHICS", launcher.Button("HD GRAPHICS").Text);
+    }
+
     [Fact]
     public void StartsAsTheProgramStartsItAndCloses() => Ui.Run(() =>
     {
@@ -196,5 +215,95 @@ public class LauncherTests : IDisposable
             Assert.Contains("Launcher update failed SHA-256 verification.", launcher.Messages[1]);
             Assert.False(File.Exists(Path.Combine(update, "DorveNor.new.exe")));
         }
+    });
+
+    [Fact]
+    public void PlaySetsWindowedModeStartsTheGameAndRemembersTheLogin() => Ui.Run(() =>
+    {
+        string config = Path.Combine(install, "WTF", "Config.wtf"), saved = Path.Combine(settings, "credentials.json");
+        Installed(("WTF/Config.wtf", "SET gxWindow \"0\"\nSET locale \"enUS\"\n"));
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Wow.exe"), Path.Combine(install, "Wow.exe"), true);
+        using (var launcher = new Launcher())
+        {
+            launcher.At<TextBox>(255, 400).Text = "hero";
+            launcher.At<TextBox>(255, 470).Text = "secret1";
+            launcher.Form.Controls.OfType<CheckBox>().Single().Checked = true;
+            launcher.Button("PLAY").PerformClick();
+            // Mono reports no main window, so the launcher gives up on the window when the game exits.
+            launcher.Until(() => launcher.Messages.Count == 1 && launcher.Button("PLAY").Enabled);
+            Assert.Equal("WoW window could not be detected.", launcher.Messages[0]);
+            Rectangle screen = Screen.FromControl(launcher.Form).Bounds;
+            Assert.Equal(new[] { "SET gxWindow \"1\"", "SET locale \"enUS\"", "SET gxMaximize \"1\"", $"SET gxResolution \"{screen.Width}x{screen.Height}\"" },
+                File.ReadAllLines(config));
+            Assert.True(File.Exists(saved));
+        }
+        using (var launcher = new Launcher())
+        {
+            CheckBox remember = launcher.Form.Controls.OfType<CheckBox>().Single();
+            Assert.True(remember.Checked);
+            Assert.Equal("hero", launcher.At<TextBox>(255, 400).Text);
+            Assert.Equal("secret1", launcher.At<TextBox>(255, 470).Text);
+            remember.Checked = false;
+            Assert.False(File.Exists(saved));
+        }
+    });
+
+    [Fact]
+    public void PlayIsRefusedWhileOfflineOrWithoutTheGame() => Ui.Run(() =>
+    {
+        Installed();
+        string Play(string status)
+        {
+            Server.Status = "READY";
+            using var launcher = new Launcher();
+            // The realm may go down between two polls: PLAY asks for the status again.
+            Server.Status = status;
+            launcher.Button("PLAY").PerformClick();
+            launcher.Until(() => launcher.Messages.Count == 1);
+            return launcher.Messages[0];
+        }
+        Assert.Equal("Selbevo is currently offline.", Play("OFFLINE"));
+        Assert.False(File.Exists(Path.Combine(install, "WTF", "Config.wtf")));
+        File.Delete(Path.Combine(install, "Wow.exe"));
+        Assert.StartsWith("Selbevo is not installed yet.", Play("READY"));
+    });
+
+    [Fact]
+    public void HdEnableDownloadsThePackageAndRejectsItAtThePinnedHash() => Ui.Run(() =>
+    {
+        Installed(("Data/common.MPQ", "common"));
+        Serve("optional/hd/1.0.0/Selbevo-HD-Package-v1.0.0.zip", "not the pinned HD package");
+        using var launcher = new Launcher();
+        launcher.Button("HD GRAPHICS").PerformClick();
+        launcher.Until(() => launcher.Messages.Count == 2 && launcher.Button("PLAY").Enabled);
+        Assert.Equal("HD installation failed: HD package SHA-256 verification failed.", launcher.Messages[1]);
+        Assert.Equal("not the pinned HD package", File.ReadAllText(Path.Combine(settings, "hd-cache", "1.0.0", "Selbevo-HD-Package-v1.0.0.zip")));
+        Assert.Equal(3, Directory.GetFileSystemEntries(install, "*", SearchOption.AllDirectories).Length);
+        AssertHdOff(launcher);
+    });
+
+    [Fact]
+    public void HdDisableRestoresTheBackupsAndDeletesTheAddedFiles() => Ui.Run(() =>
+    {
+        Installed();
+        HdOn();
+        using var launcher = new Launcher();
+        launcher.Button("DISABLE HD").PerformClick();
+        launcher.Until(() => launcher.Messages.Count == 2 && launcher.Button("PLAY").Enabled);
+        Assert.StartsWith("HD Graphics disabled and original files restored.", launcher.Messages[1]);
+        AssertHdOff(launcher);
+    });
+
+    [Fact]
+    public void UpdateTakesHdOffAndSaysWhenItCannotPutItBack() => Ui.Run(() =>
+    {
+        Installed();
+        HdOn();
+        ServeManifest(("Data/common.MPQ", "common"));
+        using var launcher = new Launcher();
+        launcher.Button("UPDATE").PerformClick();
+        launcher.Until(() => launcher.Messages.Count == 1);
+        Assert.Contains("HD Graphics could not be automatically restored:", launcher.Messages[0]);
+        AssertHdOff(launcher);
     });
 }
