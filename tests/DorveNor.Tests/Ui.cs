@@ -67,13 +67,21 @@ sealed class Launcher : IDisposable
 
     private void Answer()
     {
-        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToList())
+        Form? box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible && f.DialogResult == DialogResult.None);
+        if (box != null)
         {
             Messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(box));
             Button[] buttons = box.Controls.OfType<Button>().ToArray();
             (buttons.FirstOrDefault(b => b.Text == "Yes") ?? buttons.First(b => b.Text == "OK")).PerformClick();
         }
-        if (steps.Count > 0 && steps[0].Ready()) { Action act = steps[0].Act; steps.RemoveAt(0); act(); }
+        else if (steps.Count > 0 && steps[0].Ready())
+        {
+            // A step may open a modal box; run it from the message loop, not inside this tick,
+            // so that the timer goes on ticking to answer that box.
+            Action act = steps[0].Act;
+            steps.RemoveAt(0);
+            Form.BeginInvoke(act);
+        }
     }
 
     public void Dispose()
