@@ -75,13 +75,14 @@ public sealed class RealmServer : IDisposable
         try
         {
             string path = Uri.UnescapeDataString(request.Url.AbsolutePath);
+            string served = Path.Combine(content, path.TrimStart('/'));
             if (request.HttpMethod == "GET" && path == "/")
                 Reply(response, 200, new { realmStatus = Status });
             else if (request.HttpMethod == "POST" && path == "/api/account/register")
                 Register(request, response);
-            else if (request.HttpMethod == "GET" && File.Exists(Path.Combine(content, path.TrimStart('/'))))
+            else if (request.HttpMethod == "GET" && File.Exists(served))
             {
-                using FileStream file = File.OpenRead(Path.Combine(content, path.TrimStart('/')));
+                using FileStream file = File.OpenRead(served);
                 response.ContentLength64 = file.Length;
                 file.CopyTo(response.OutputStream);
             }
