@@ -106,7 +106,7 @@ public partial class Form1 : Form
         loginButton.Click += async (_, _) => await LaunchWowAsync();
         playButton.Click += async (_, _) => await LaunchWowAsync();
         registerButton.Click += async (_, _) => await RegisterAsync();
-        installButton.Click += (_, _) => new InstallForm(this).ShowDialog(this);
+        installButton.Click += (_, _) => { using InstallForm dialog = new InstallForm(this); dialog.ShowDialog(this); };
         repairButton.Click += async (_, _) => await RunManifestUpdateAsync(repair: true);
         updateButton.Click += async (_, _) => await RunManifestUpdateAsync(repair: false);
         hdButton.Click += async (_, _) => await ToggleHdAsync();
@@ -567,7 +567,7 @@ public partial class Form1 : Form
             else Show(Parse(body,$"Server error {(int)r.StatusCode}."),false);
         }
         catch{Show("Could not reach Selbevo account service.",false);}
-        finally{registerButton.Enabled=true;}
+        finally{registerButton.Enabled=registerButton.Text!="CREATED";}
     }
     private static string Parse(string b,string fallback)
     {
@@ -635,6 +635,7 @@ public partial class Form1 : Form
             wow.Exited += (_,_) => { ReleaseCursor(); if(!IsDisposed) BeginInvoke(new Action(() => { SetUi(true); Show(); Activate(); })); };
             // This polls up to 150 times at 100 ms, about 15 seconds, for the game's main window.
             // It stops early if the process exits.
+            wowWindow=IntPtr.Zero;
             for(int i=0;i<150 && !wow.HasExited;i++){wow.Refresh();if(wow.MainWindowHandle!=IntPtr.Zero){wowWindow=wow.MainWindowHandle;break;}await Task.Delay(100);}
             if(wowWindow==IntPtr.Zero) throw new Exception("WoW window could not be detected.");
             // The launcher hides only after the window has been found. On any earlier failure the
@@ -646,9 +647,10 @@ public partial class Form1 : Form
     }
     /// <summary>
     /// The background surface stays enabled so that dragging, close and minimize keep working
-    /// during long operations.
+    /// during long operations. After an account is created, the registration fields and button stay
+    /// locked.
     /// </summary>
-    private void SetUi(bool on){foreach(Control c in Controls.Cast<Control>())if(c!=art)c.Enabled=on;}
+    private void SetUi(bool on){foreach(Control c in Controls.Cast<Control>())if(c!=art)c.Enabled=on && !(registerButton.Text=="CREATED" && new Control[]{regUser,regPass,regConfirm,regInvite,registerButton}.Contains(c));}
 
     private string HdStatePath(string root) => Path.Combine(root, ".selbevo", "hd-state.json");
     private string HdBackupRoot(string root) => Path.Combine(root, ".selbevo", "hd-backup");
@@ -1133,13 +1135,14 @@ public partial class Form1 : Form
         private static void Panel(Graphics g,Rectangle r)
         {
             using(var fill=new SolidBrush(Color.FromArgb(218,3,11,19)))
-            using(var pen=new Pen(Color.FromArgb(220,196,139,42),2)){ g.FillRectangle(fill,r); g.DrawRectangle(pen,r); g.DrawRectangle(new Pen(Color.FromArgb(80,60,160,220)),r.X+5,r.Y+5,r.Width-10,r.Height-10); }
+            using(var pen=new Pen(Color.FromArgb(220,196,139,42),2))
+            using(var inner=new Pen(Color.FromArgb(80,60,160,220))){ g.FillRectangle(fill,r); g.DrawRectangle(pen,r); g.DrawRectangle(inner,r.X+5,r.Y+5,r.Width-10,r.Height-10); }
         }
         private static void Header(Graphics g,string t,string sub,int x,int y,int w)
         {
-            Font f=new Font("Georgia",19,FontStyle.Bold); StringFormat sf=new StringFormat{Alignment=StringAlignment.Center};
+            using Font f=new Font("Georgia",19,FontStyle.Bold); using StringFormat sf=new StringFormat{Alignment=StringAlignment.Center};
             using(var gold=new SolidBrush(Color.FromArgb(241,205,126))) g.DrawString(t,f,gold,new RectangleF(x,y+22,w,35),sf);
-            using(var white=new SolidBrush(Color.FromArgb(220,235,245))) g.DrawString(sub,new Font("Segoe UI",9),white,new RectangleF(x,y+60,w,24),sf);
+            using(var white=new SolidBrush(Color.FromArgb(220,235,245))) using(var small=new Font("Segoe UI",9)) g.DrawString(sub,small,white,new RectangleF(x,y+60,w,24),sf);
         }
         private static void Label(Graphics g,string t,int x,int y){DrawText(g,t,new Font("Segoe UI",9,FontStyle.Bold),Color.White,x,y);}
         /// <summary>
