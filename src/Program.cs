@@ -545,31 +545,31 @@ public partial class Form1 : Form
         string user=regUser.Text.Trim(), password=regPass.Text, invite=regInvite.Text.Trim();
         // These limits mirror the form labels. Usernames are letters and digits, 3 to 16
         // characters, and passwords are 6 to 16 characters.
-        if(user.Length<3 || user.Length>16){Show("Username must be 3-16 characters.",false);return;}
-        if(user.Any(c=>!char.IsLetterOrDigit(c))){Show("Letters and numbers only.",false);return;}
-        if(password.Length<6 || password.Length>16){Show("Password must be 6-16 characters.",false);return;}
-        if(password!=regConfirm.Text){Show("Passwords do not match.",false);return;}
-        if(string.IsNullOrWhiteSpace(invite)){Show("Invite code is required.",false);return;}
+        if(user.Length<3 || user.Length>16){ShowRegisterStatus("Username must be 3-16 characters.",false);return;}
+        if(user.Any(c=>!char.IsLetterOrDigit(c))){ShowRegisterStatus("Letters and numbers only.",false);return;}
+        if(password.Length<6 || password.Length>16){ShowRegisterStatus("Password must be 6-16 characters.",false);return;}
+        if(password!=regConfirm.Text){ShowRegisterStatus("Passwords do not match.",false);return;}
+        if(string.IsNullOrWhiteSpace(invite)){ShowRegisterStatus("Invite code is required.",false);return;}
         registerButton.Enabled=false;
-        Show("Creating account securely...",true);
+        ShowRegisterStatus("Creating account securely...",true);
         try
         {
             using HttpResponseMessage r=await http.PostAsJsonAsync(Api+"/api/account/register",new{Username=user,Password=password,Email="",InviteCode=invite});
             string body=await r.Content.ReadAsStringAsync();
             if(r.IsSuccessStatusCode)
             {
-                Show("Account created! You can now play.",true);
+                ShowRegisterStatus("Account created! You can now play.",true);
                 // After a successful registration the fields stay locked, so the same invite
                 // cannot be sent twice from this session.
                 regUser.Enabled=regPass.Enabled=regConfirm.Enabled=regInvite.Enabled=false;
                 registerButton.Text="CREATED";
             }
-            else Show(Parse(body,$"Server error {(int)r.StatusCode}."),false);
+            else ShowRegisterStatus(ParseErrorMessage(body,$"Server error {(int)r.StatusCode}."),false);
         }
-        catch{Show("Could not reach Selbevo account service.",false);}
+        catch{ShowRegisterStatus("Could not reach Selbevo account service.",false);}
         finally{registerButton.Enabled=registerButton.Text!="CREATED";}
     }
-    private static string Parse(string b,string fallback)
+    private static string ParseErrorMessage(string b,string fallback)
     {
         try{using JsonDocument d=JsonDocument.Parse(b);foreach(string k in new[]{"message","error","detail","title"}) if(d.RootElement.TryGetProperty(k,out JsonElement e) && e.ValueKind==JsonValueKind.String) return e.GetString() ?? fallback;}catch{}
         // This returns the first string value among message, error, detail and title. A body that
@@ -1095,7 +1095,7 @@ public partial class Form1 : Form
     private static IntPtr SetWindowLongPtr(IntPtr h, int i, IntPtr v) => IntPtr.Size == 8 ? SL64(h, i, v) : new IntPtr(SL32(h, i, v.ToInt32()));
     protected override void Dispose(bool disposing) { if(disposing) components?.Dispose(); base.Dispose(disposing); }
     private void InitializeComponent(){this.components=new System.ComponentModel.Container();}
-    private void Show(string s, bool ok)
+    private void ShowRegisterStatus(string s, bool ok)
     {
         registerStatus.Text = s;
         registerStatus.ForeColor = ok ? Color.LightGreen : Color.LightCoral;
