@@ -965,11 +965,10 @@ public partial class Form1 : Form
                 // Elapsed time has a floor of 0.1 s, so the first chunk does not divide by zero or
                 // show a huge speed.
                 double speed=got/1048576.0/Math.Max(0.1, sw.Elapsed.TotalSeconds);
-                // Despite its name, this holds remaining bytes. The ETA line below converts it to
-                // MB, for example 2,147,483,648 bytes at 20 MB/s gives 102.4 s, shown as "About 2m
-                // remaining".
-                double remainingMb=Math.Max(0,total-got);
-                double eta=speed>0.01?remainingMb/1048576.0/speed:double.PositiveInfinity;
+                // The ETA converts the remaining bytes to MB, for example 2,147,483,648 bytes at
+                // 20 MB/s gives 102.4 s, shown as "About 2m remaining".
+                double remainingBytes=Math.Max(0,total-got);
+                double eta=speed>0.01?remainingBytes/1048576.0/speed:double.PositiveInfinity;
                 string time=double.IsInfinity(eta) ? "Calculating time remaining..."
                     : eta<60 ? "Less than a minute remaining"
                     : eta<3600 ? $"About {Math.Ceiling(eta/60):0}m remaining"
