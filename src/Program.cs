@@ -1118,10 +1118,10 @@ public partial class Form1 : Form
             DrawText(g,"DorveNor",new Font("Georgia",12),Color.White,57,14);
             DrawText(g,"—",new Font("Segoe UI",16),Color.White,1208,4); DrawText(g,"×",new Font("Segoe UI",18),Color.White,1243,4);
             DrawText(g,"SELBEVO",new Font("Georgia",54,FontStyle.Bold),Color.FromArgb(246,190,69),395,70);
-            Panel(g,new Rectangle(190,245,420,430)); Panel(g,new Rectangle(670,245,420,430));
-            Header(g,"LOGIN","Sign in to your Selbevo account",190,245,420); Header(g,"CREATE ACCOUNT","Join the Selbevo community",670,245,420);
-            Label(g,"Username",250,370); Label(g,"Password",250,441);
-            Label(g,"Username",720,353); Label(g,"Password",720,413); Label(g,"Confirm Password",720,473); Label(g,"Invite Code",720,533);
+            DrawPanel(g,new Rectangle(190,245,420,430)); DrawPanel(g,new Rectangle(670,245,420,430));
+            DrawHeader(g,"LOGIN","Sign in to your Selbevo account",190,245,420); DrawHeader(g,"CREATE ACCOUNT","Join the Selbevo community",670,245,420);
+            DrawLabel(g,"Username",250,370); DrawLabel(g,"Password",250,441);
+            DrawLabel(g,"Username",720,353); DrawLabel(g,"Password",720,413); DrawLabel(g,"Confirm Password",720,473); DrawLabel(g,"Invite Code",720,533);
             using(var b=new SolidBrush(Color.FromArgb(225,2,10,18))) g.FillRectangle(b,0,690,Width,110);
             g.DrawLine(gold,0,690,Width,690);
             Color statusColor=RealmStatus=="READY"?Color.LimeGreen:RealmStatus=="STARTING"?Color.Gold:Color.IndianRed;
@@ -1131,19 +1131,19 @@ public partial class Form1 : Form
             DrawText(g,statusText,new Font("Segoe UI",10,FontStyle.Bold),statusColor,160,727);
             DrawText(g,"DorveNor v1.0.6",new Font("Segoe UI",9),Color.FromArgb(190,205,220),1110,748);
         }
-        private static void Panel(Graphics g,Rectangle r)
+        private static void DrawPanel(Graphics g,Rectangle r)
         {
             using(var fill=new SolidBrush(Color.FromArgb(218,3,11,19)))
             using(var pen=new Pen(Color.FromArgb(220,196,139,42),2))
             using(var inner=new Pen(Color.FromArgb(80,60,160,220))){ g.FillRectangle(fill,r); g.DrawRectangle(pen,r); g.DrawRectangle(inner,r.X+5,r.Y+5,r.Width-10,r.Height-10); }
         }
-        private static void Header(Graphics g,string t,string sub,int x,int y,int w)
+        private static void DrawHeader(Graphics g,string t,string sub,int x,int y,int w)
         {
             using Font f=new Font("Georgia",19,FontStyle.Bold); using StringFormat sf=new StringFormat{Alignment=StringAlignment.Center};
             using(var gold=new SolidBrush(Color.FromArgb(241,205,126))) g.DrawString(t,f,gold,new RectangleF(x,y+22,w,35),sf);
             using(var white=new SolidBrush(Color.FromArgb(220,235,245))) using(var small=new Font("Segoe UI",9)) g.DrawString(sub,small,white,new RectangleF(x,y+60,w,24),sf);
         }
-        private static void Label(Graphics g,string t,int x,int y){DrawText(g,t,new Font("Segoe UI",9,FontStyle.Bold),Color.White,x,y);}
+        private static void DrawLabel(Graphics g,string t,int x,int y){DrawText(g,t,new Font("Segoe UI",9,FontStyle.Bold),Color.White,x,y);}
         /// <summary>
         /// DrawText disposes the font it is given, so callers pass a new Font each time and never a
         /// shared one.
