@@ -309,13 +309,13 @@ public partial class Form1 : Form
         }catch{realmStatus="OFFLINE";}
         art.RealmStatus=realmStatus;
         // The login and play buttons share one enabled state, because both start the game.
-        bool on=realmStatus=="READY"; playButton.Enabled=loginButton.Enabled=on;
+        playButton.Enabled=loginButton.Enabled=realmStatus=="READY";
         art.Invalidate();
     }
 
     private async Task RunManifestUpdateAsync(bool repair)
     {
-        string? root=GetInstallPath();
+        string root=GetInstallPath();
         if(string.IsNullOrWhiteSpace(root) || !File.Exists(Path.Combine(root,"Wow.exe")))
         {
             string extracted=AppContext.BaseDirectory;
@@ -617,13 +617,13 @@ public partial class Form1 : Form
         SaveRememberedCredentials(); SetUi(false);
         try
         {
-            string? configured=GetInstallPath();
+            string configured=GetInstallPath();
             // HD is used only when an install path is configured, because the HD state lives under
             // that path.
             bool useHd=!string.IsNullOrWhiteSpace(configured) && IsHdEnabled();
             string fileName=useHd ? "Selbevo-HD.exe" : "Wow.exe";
-            string? path=!string.IsNullOrWhiteSpace(configured)?Path.Combine(configured,fileName):Path.Combine(AppContext.BaseDirectory,fileName);
-            if(path==null || !File.Exists(path)){MessageBox.Show(useHd ? "HD Graphics is enabled, but Selbevo-HD.exe is missing. Disable/re-enable HD." : "Selbevo is not installed yet. Click INSTALL, or place the launcher beside an existing Wow.exe.", "Selbevo");return;}
+            string path=!string.IsNullOrWhiteSpace(configured)?Path.Combine(configured,fileName):Path.Combine(AppContext.BaseDirectory,fileName);
+            if(!File.Exists(path)){MessageBox.Show(useHd ? "HD Graphics is enabled, but Selbevo-HD.exe is missing. Disable/re-enable HD." : "Selbevo is not installed yet. Click INSTALL, or place the launcher beside an existing Wow.exe.", "Selbevo");return;}
             string dir=Path.GetDirectoryName(path)!;
             Rectangle targetMonitor=Screen.FromControl(this).Bounds;
             PrepareWowWindowedMode(dir, targetMonitor);
@@ -661,7 +661,7 @@ public partial class Form1 : Form
     /// </summary>
     private bool IsHdEnabled()
     {
-        string root=GetInstallPath() ?? "";
+        string root=GetInstallPath();
         return !string.IsNullOrWhiteSpace(root) && File.Exists(HdStatePath(root));
     }
 
@@ -671,7 +671,7 @@ public partial class Form1 : Form
     {
         // The HD toggle requires a configured install path, unlike update and repair, which also
         // accept a Wow.exe beside the launcher.
-        string root=GetInstallPath() ?? "";
+        string root=GetInstallPath();
         if(string.IsNullOrWhiteSpace(root) || !File.Exists(Path.Combine(root,"Wow.exe")))
         {
             MessageBox.Show("Install or select Selbevo first.", "Selbevo HD"); return;
@@ -887,8 +887,8 @@ public partial class Form1 : Form
             };
             Label prompt=new Label{Text="New folder name:", Location=new Point(22,18), Size=new Size(375,25)};
             TextBox name=new TextBox{Text="Selbevo", Location=new Point(22,48), Size=new Size(375,28)};
-            Button create=Form1.BlueButton("CREATE"); create.SetBounds(195,99,100,38);
-            Button cancel=Form1.BlueButton("CANCEL"); cancel.SetBounds(305,99,92,38);
+            Button create=BlueButton("CREATE"); create.SetBounds(195,99,100,38);
+            Button cancel=BlueButton("CANCEL"); cancel.SetBounds(305,99,92,38);
             create.DialogResult=DialogResult.OK; cancel.DialogResult=DialogResult.Cancel;
             dialog.Controls.AddRange(new Control[]{prompt,name,create,cancel});
             dialog.AcceptButton=create; dialog.CancelButton=cancel;
@@ -929,7 +929,7 @@ public partial class Form1 : Form
                 bar.Style=ProgressBarStyle.Continuous; bar.Value=100;
                 status.Text="Extracting Selbevo..."; detail.Text="This can take several minutes.";
                 string stage=Path.Combine(temp,"extract"); if(Directory.Exists(stage)) Directory.Delete(stage,true); Directory.CreateDirectory(stage);
-                await Task.Run(() => System.IO.Compression.ZipFile.ExtractToDirectory(zip,stage,true));
+                await Task.Run(() => ZipFile.ExtractToDirectory(zip,stage,true));
                 // The package holds its client under one fixed top-level folder. Only that
                 // folder's contents are copied into the target.
                 string source=Path.Combine(stage,"ChromieCraft_3.3.5a");
