@@ -1129,7 +1129,7 @@ public partial class Form1 : Form
             using(var br=new SolidBrush(statusColor)) g.FillEllipse(br,40,733,13,13);
             DrawText(g,"Server Status:",new Font("Segoe UI",10,FontStyle.Bold),Color.White,62,727);
             DrawText(g,statusText,new Font("Segoe UI",10,FontStyle.Bold),statusColor,160,727);
-            DrawText(g,"DorveNor v1.0.6",new Font("Segoe UI",9),Color.FromArgb(190,205,220),1110,748);
+            DrawText(g,$"DorveNor v{LauncherVersion}",new Font("Segoe UI",9),Color.FromArgb(190,205,220),1110,748);
         }
         private static void DrawPanel(Graphics g,Rectangle r)
         {
